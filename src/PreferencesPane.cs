@@ -60,7 +60,7 @@ public partial class PreferencesPane : UserControl
     /// Download and install buttons hide while busy; a null progress hides the bar, otherwise the
     /// value sits on its 0 to 100 scale.
     /// </summary>
-    public void ShowUpdate(string status, bool busy, bool canDownload, bool ready, string notes = "", int? progress = null)
+    public void ShowUpdate(string status, bool busy = false, bool canDownload = false, bool ready = false, string notes = "", int? progress = null)
     {
         UpdateStatus.Text = status;
         CheckButton.IsEnabled = !busy;

@@ -1,0 +1,32 @@
+using System.Security.Cryptography;
+using System.Text;
+using System.Text.Json;
+using Microsoft.AspNetCore.Builder;
+using Peldera.Stubs.Panel;
+using Peldera.Windows;
+
+namespace CyvaVio.Tests;
+
+/// <summary>The panel stand-in on the url of service.json, with a releases folder of the tests.</summary>
+public sealed class PanelFixture : IAsyncLifetime
+{
+    public const string Packages = "https://localhost:5181";
+    public string Releases { get; } = Directory.CreateTempSubdirectory().FullName;
+    private readonly WebApplication app;
+
+    public PanelFixture() => app = PanelServer.Create(ServiceConfiguration.Load().Url, Packages, Releases, Path.Combine(AppContext.BaseDirectory, "panel-key.pem"));
+
+    public Task InitializeAsync() => app.StartAsync();
+    public async Task DisposeAsync() { await app.DisposeAsync(); Directory.Delete(Releases, true); }
+
+    /// <summary>An envelope signed as the service signs, with a key of the test's own.</summary>
+    public static JsonElement Envelope(RSA key, object payload)
+    {
+        var text = Convert.ToBase64String(JsonSerializer.SerializeToUtf8Bytes(payload));
+        var signature = key.SignData(Encoding.UTF8.GetBytes(text), HashAlgorithmName.SHA256, RSASignaturePadding.Pkcs1);
+        return JsonSerializer.SerializeToElement(new { payload = text, signature = Convert.ToBase64String(signature) });
+    }
+}
+
+[CollectionDefinition("Panel")]
+public sealed class PanelCollection : ICollectionFixture<PanelFixture>;
