@@ -1,6 +1,3 @@
-using System.Security.Cryptography;
-using System.Text;
-using System.Text.Json;
 using Microsoft.AspNetCore.Builder;
 using Peldera.Stubs.Panel;
 using Peldera.Windows;
@@ -18,14 +15,6 @@ public sealed class PanelFixture : IAsyncLifetime
 
     public Task InitializeAsync() => app.StartAsync();
     public async Task DisposeAsync() { await app.DisposeAsync(); Directory.Delete(Releases, true); }
-
-    /// <summary>An envelope signed as the service signs, with a key of the test's own.</summary>
-    public static JsonElement Envelope(RSA key, object payload)
-    {
-        var text = Convert.ToBase64String(JsonSerializer.SerializeToUtf8Bytes(payload));
-        var signature = key.SignData(Encoding.UTF8.GetBytes(text), HashAlgorithmName.SHA256, RSASignaturePadding.Pkcs1);
-        return JsonSerializer.SerializeToElement(new { payload = text, signature = Convert.ToBase64String(signature) });
-    }
 }
 
 [CollectionDefinition("Panel")]

@@ -1,5 +1,6 @@
 using System.IO.Compression;
 using System.Security.Cryptography;
+using Peldera.Stubs.Panel;
 using Peldera.Windows;
 
 namespace CyvaVio.Tests;
@@ -81,7 +82,7 @@ public sealed class UpdateTests(PanelFixture panel) : IDisposable
     public void OffersForAnotherArchitectureOrOverHttpAreRefused(string architecture, string packageUrl)
     {
         using var key = RSA.Create(2048);
-        var envelope = PanelFixture.Envelope(key, new
+        var envelope = PanelServer.Envelope(key, new
         {
             type = "windows-release", applicationId = AppInfo.ApplicationId, architecture, versionName = "2.0.0", packageSize = 10,
             sha256 = new string('a', 64), exeSha256 = new string('b', 64), packageUrl

@@ -64,12 +64,14 @@ public static class PanelServer
         return app;
     }
 
-    /// <summary>RSA SHA-256 PKCS#1 over the UTF-8 bytes of the Base64 payload text.</summary>
-    private static IResult Sign(RSA key, object payload)
+    private static IResult Sign(RSA key, object payload) => Results.Json(Envelope(key, payload));
+
+    /// <summary>{payload, signature}: RSA SHA-256 PKCS#1 over the UTF-8 bytes of the Base64 payload text.</summary>
+    public static JsonElement Envelope(RSA key, object payload)
     {
         var text = Convert.ToBase64String(JsonSerializer.SerializeToUtf8Bytes(payload));
         var signature = key.SignData(Encoding.UTF8.GetBytes(text), HashAlgorithmName.SHA256, RSASignaturePadding.Pkcs1);
-        return Results.Json(new { payload = text, signature = Convert.ToBase64String(signature) });
+        return JsonSerializer.SerializeToElement(new { payload = text, signature = Convert.ToBase64String(signature) });
     }
 
     private static string ExeHash(string zip)
