@@ -405,8 +405,9 @@ public partial class MainWindow : Window {
       if (incoming.Count == 0) throw new SourceException("Nenhum conteúdo compatível foi encontrado.");
       // A managed revision and code are only taken from the assignment. A manual import carries
       // the existing values forward, so an admin assignment that was already applied is not
-      // applied again.
-      var next = new SavedState { Source = source, Catalog = incoming, IsManaged = managed is not null, ManagedRevision = managed?.Revision ?? state.ManagedRevision, ManagedCode = managed is not null ? managedCode : state.ManagedCode };
+      // applied again. A refresh of the same source keeps it managed, so a later removal still
+      // clears it.
+      var next = new SavedState { Source = source, Catalog = incoming, IsManaged = managed is not null || (!replace && state.IsManaged), ManagedRevision = managed?.Revision ?? state.ManagedRevision, ManagedCode = managed is not null ? managedCode : state.ManagedCode };
       // Favourites and positions are kept only when the same source is refreshed. A replaced
       // source starts empty.
       if (!replace) { next.Favorites = state.Favorites; next.Positions = state.Positions; }
@@ -561,6 +562,7 @@ public partial class MainWindow : Window {
     BackButton.Visibility = Visibility.Collapsed;
     Search.Clear();
     RebuildGroups();
+    MarkSection();
   }
 
   private void Remove_Click(object sender, RoutedEventArgs e) {
